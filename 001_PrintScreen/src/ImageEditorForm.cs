@@ -164,7 +164,7 @@ internal sealed class ImageEditorForm : Form
         if (_tool == EditorTool.Text && tool != EditorTool.Text)
             CommitActiveTextOverlay();
         _tool = tool;
-        foreach (var (key, button) in _toolButtons)
+        foreach (var (key, button) in _toolButtons.Select(pair => (pair.Key, pair.Value)))
         {
             button.Checked = key == tool;
             button.BackColor = key == tool ? Color.FromArgb(215, 255, 63) : Color.Transparent;
@@ -288,8 +288,8 @@ internal sealed class ImageEditorForm : Form
         var overlay = new TextOverlayControl(_color, _zoom);
         var canvasLocation = ToCanvasPoint(location);
         overlay.Location = new Point(
-            Math.Clamp(canvasLocation.X, 0, Math.Max(0, _canvas.ClientSize.Width - overlay.Width)),
-            Math.Clamp(canvasLocation.Y, 0, Math.Max(0, _canvas.ClientSize.Height - overlay.Height)));
+            Math.Min(Math.Max(canvasLocation.X, 0), Math.Max(0, _canvas.ClientSize.Width - overlay.Width)),
+            Math.Min(Math.Max(canvasLocation.Y, 0), Math.Max(0, _canvas.ClientSize.Height - overlay.Height)));
         overlay.ApplyRequested = CommitTextOverlay;
         overlay.CancelRequested = CancelTextOverlay;
         _textOverlay = overlay;
@@ -462,8 +462,8 @@ internal sealed class ImageEditorForm : Form
     private int CurrentWidth => int.TryParse(_widthPicker.SelectedItem?.ToString(), out var value) ? value : 4;
 
     private Point ToImagePoint(Point point) => new(
-        Math.Clamp((int)(point.X / _zoom), 0, _image.Width - 1),
-        Math.Clamp((int)(point.Y / _zoom), 0, _image.Height - 1));
+        Math.Min(Math.Max((int)(point.X / _zoom), 0), _image.Width - 1),
+        Math.Min(Math.Max((int)(point.Y / _zoom), 0), _image.Height - 1));
 
     private Point ToCanvasPoint(Point point) => new((int)(point.X * _zoom), (int)(point.Y * _zoom));
 
@@ -499,7 +499,7 @@ internal sealed class ImageEditorForm : Form
     private void TransformImage(RotateFlipType transform)
     {
         PushUndo();
-        var replacement = new Bitmap(_image);
+        var replacement = (Bitmap)_image.Clone();
         replacement.RotateFlip(transform);
         ReplaceImage(replacement);
     }
@@ -606,7 +606,7 @@ internal sealed class ImageEditorForm : Form
 
     private void CopyToClipboard()
     {
-        using var bitmap = new Bitmap(_image);
+        var bitmap = new Bitmap(_image);
         for (var attempt = 0; attempt < 8; attempt++)
         {
             try

@@ -126,7 +126,7 @@ internal sealed class MjpegAviWriter : IDisposable
         var chunkPosition = Position;
         FourCc("00dc");
         UInt32(size);
-        _writer.Write(data);
+        _writer.Write(data.ToArray());
         if ((size & 1u) == 1u)
             _writer.Write((byte)0);
         _index.Add((checked((uint)(chunkPosition - _moviDataStart)), size));

@@ -17,7 +17,7 @@ namespace DRARELOR.CPF.Update.Services
 
            if (MainBusiness.IsNeedUpdate)
            {
-               Messages.ShowUpdate(force: MainBusiness.IsForce);
+               Messages.ShowUpdate(isForceUpdate: MainBusiness.IsForce);
             }
            else
            {
