@@ -14,4 +14,4 @@ printf '{"version_num":"%s","update_explain":"新版本说明","force_update":%s
 mono stubs/UpdateServer/bin/Debug/net48/UpdateServer.exe 18080 "$work/release" &
 trap 'kill $!' EXIT
 echo "install: $work/install"
-cd "$work/install/Update" && MONO_IOMAP=all mono DRARELOR.CPF.Update.exe
+cd "$work/install/Update" && mono DRARELOR.CPF.Update.exe

@@ -24,14 +24,14 @@ static class Helpers
         return thread;
     }
 
-    public static T WaitFor<T>(Func<T?> probe, int seconds = 30) where T : class
+    public static T WaitFor<T>(Func<T?> probe, int seconds = 15) where T : class
     {
         for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
             if (probe() is { } found) return found;
         throw new TimeoutException("waited in vain for " + typeof(T).Name);
     }
 
-    public static void WaitUntil(Func<bool> condition, int seconds = 30) => WaitFor(() => condition() ? "" : null, seconds);
+    public static void WaitUntil(Func<bool> condition, int seconds = 15) => WaitFor(() => condition() ? "" : null, seconds);
 
     public static T OpenForm<T>() where T : Form => WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible));
 

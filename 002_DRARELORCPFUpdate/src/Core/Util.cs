@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using NewLife.Log;
 
@@ -47,9 +49,19 @@ namespace DRARELOR.PrintScreen.Core.Util
 
     public class DelayTrigger
     {
+        /// <summary>
+        /// 延时执行；有窗口时在窗口的界面线程上执行
+        /// </summary>
         public static void Delay(Action action, int milliseconds)
         {
-            Task.Delay(milliseconds).ContinueWith(_ => action());
+            var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.IsHandleCreated);
+            Task.Delay(milliseconds).ContinueWith(_ =>
+            {
+                if (form != null && !form.IsDisposed)
+                    form.BeginInvoke(action);
+                else
+                    action();
+            });
         }
     }
 }

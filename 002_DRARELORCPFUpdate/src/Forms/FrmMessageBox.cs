@@ -11,7 +11,8 @@ namespace DRARELOR.CPF.Update
             ClientSize = new Size(360, 140);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;
-            var ok = new Button { Text = "确定", Dock = DockStyle.Bottom, DialogResult = DialogResult.OK };
+            var ok = new Button { Text = "确定", Dock = DockStyle.Bottom };
+            ok.Click += (s, e) => Close();
             Controls.Add(new Label { Text = message, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
             Controls.Add(ok);
             AcceptButton = ok;
