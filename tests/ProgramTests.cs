@@ -9,7 +9,7 @@ public class ProgramTests
 
     static string[] RunEditor(string argument, string button, Action<ImageEditorForm> check)
     {
-        var pictures = TempDir();
+        var pictures = Path.Combine(TempDir(), "Pictures");
         Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", pictures);
         var main = StartSta(() => RunMain(Program, argument));
         var editor = OpenForm<ImageEditorForm>();
@@ -19,7 +19,7 @@ public class ProgramTests
             Get<ToolStrip>(editor, "_toolbar").Items.Cast<ToolStripItem>().First(item => item.ToolTipText == button).PerformClick();
         }));
         Assert.True(main.Join(30000));
-        return Directory.GetFiles(pictures, "*.png");
+        return Directory.Exists(pictures) ? Directory.GetFiles(pictures, "*.png") : [];
     }
 
     [Fact]

@@ -23,7 +23,7 @@ internal static class Program
             : Capture(screen.Bounds);
         using var editor = new ImageEditorForm(source, screen);
         if (editor.ShowDialog() != DialogResult.OK || editor.ResultImage is null) return;
-        var pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.Create);
+        var pictures = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)).FullName;
         var file = Path.Combine(pictures, $"PrintScreen_{DateTime.Now:yyyyMMdd_HHmmss}.png");
         editor.ResultImage.Save(file, ImageFormat.Png);
         Clipboard.SetImage(editor.ResultImage);
