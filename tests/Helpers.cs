@@ -13,6 +13,14 @@ static class Helpers
 
     public static void Raise(Control control, string method, EventArgs e) => typeof(Control).GetMethod(method, Any)!.Invoke(control, [e]);
 
+    /// <summary>Runs the delegate on the control's thread, failing instead of hanging when that thread does not answer.</summary>
+    public static object? On(Control control, Delegate action)
+    {
+        var call = control.BeginInvoke(action);
+        if (!call.AsyncWaitHandle.WaitOne(15000)) throw new TimeoutException("the UI thread did not answer");
+        return control.EndInvoke(call);
+    }
+
     public static object? RunMain(Type program, params string[] args) => program.GetMethod("Main", Any)!.Invoke(null, [args]);
 
     /// <summary>Runs the action on a new STA thread, as a program's Main runs.</summary>

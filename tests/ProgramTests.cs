@@ -13,7 +13,7 @@ public class ProgramTests
         Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", pictures);
         var main = StartSta(() => RunMain(Program, argument));
         var editor = OpenForm<ImageEditorForm>();
-        editor.Invoke(new Action(() =>
+        On(editor, new Action(() =>
         {
             check(editor);
             Get<ToolStrip>(editor, "_toolbar").Items.Cast<ToolStripItem>().First(item => item.ToolTipText == button).PerformClick();

@@ -82,7 +82,7 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
     public void Dispose()
     {
         if (SystemInfo.ContainerForm is { IsDisposed: false, IsHandleCreated: true } form)
-            form.Invoke(new Action(form.Close));
+            On(form, new Action(form.Close));
     }
 
     void Settings(int port, string version) => File.WriteAllText(Path.Combine(_install, "Update", "MainConfig.json"),
@@ -104,19 +104,21 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
     }
 
     /// <summary>Runs the updater's Main on the one UI thread, as its process would.</summary>
-    static Task Start()
+    static Task Start() => OnUi(() => RunMain(Program));
+
+    static Task OnUi(Action action)
     {
         var done = new TaskCompletionSource<bool>();
-        Ui.Add(() => { RunMain(Program); done.SetResult(true); });
+        Ui.Add(() => { action(); done.SetResult(true); });
         return done.Task;
     }
 
     static FrmCheckUpdate Window => WaitFor(() => SystemInfo.ContainerForm is FrmCheckUpdate { IsHandleCreated: true, Visible: true } form ? form : null);
 
     static T Shows<T>() where T : UserControl
-        => WaitFor(() => (T?)Window.Invoke(new Func<T?>(() => Window.ContainerPanel.Controls.OfType<T>().FirstOrDefault())));
+        => WaitFor(() => (T?)On(Window, new Func<T?>(() => Window.ContainerPanel.Controls.OfType<T>().FirstOrDefault())));
 
-    static void Click(Button button) => button.Invoke(new Action(button.PerformClick));
+    static void Click(Button button) => On(button, new Action(button.PerformClick));
 
     /// <summary>Waits for a process started with this command line (mono names them all mono-sgen) and ends it.</summary>
     static void EndStarted(params string[] commandLine)
@@ -208,7 +210,7 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
         Assert.Equal("网络未连接或者程序出错，主程序升级未完成，请稍后再试。", Shows<UCUpdateError>().Controls[0].Text);
         Assert.False(Window.RestartButton.Visible);
         Assert.True(File.Exists(Path.Combine(_install, "old.txt")));
-        Window.Invoke(new Action(Window.Close));
+        On(Window, new Action(Window.Close));
         Assert.True(main.Wait(10000));
     }
 
@@ -220,7 +222,7 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
         Shows<UCNewVersion>();
         Assert.False(Window.ControlBox || Window.CloseButton.Visible);
         Assert.True(Window.UpdateButton.Visible);
-        Window.Invoke(new Action(Window.Close));
+        On(Window, new Action(Window.Close));
         Assert.True(main.Wait(10000));
     }
 
@@ -250,8 +252,10 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
         var second = StartSta(() => RunMain(Program));
         var message = WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "提示信息" && form.Visible));
         var text = Get<string>(message, "msgbox_text");
-        message.Invoke(new Action(message.Close));
+        On(message, new Action(message.Close));
         Assert.Equal("安检机客户端运行中！", text);
         Assert.True(second.Join(10000));
+        // In this one process the second updater's Application.Exit leaves a quit message for the UI thread.
+        Assert.True(OnUi(Application.DoEvents).Wait(15000));
     }
 }
