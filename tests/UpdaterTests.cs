@@ -69,7 +69,7 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
         File.WriteAllText(Path.Combine(_install, "Plugins", "old.dll"), "1.0.0");
         foreach (var name in ProgramFiles)
             File.Copy(Path.Combine(Bin, name), Path.Combine(_install, name));
-        Settings(server.Port, "1.0.0");
+        Settings(server.Port);
         Paths.UpdateDirectory = Path.Combine(_install, "Update");
         foreach (var field in typeof(Messages).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) field.SetValue(null, null);
         MainBusiness.DownloadFiles.Clear();
@@ -85,10 +85,10 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
             On(form, new Action(form.Close));
     }
 
-    void Settings(int port, string version) => File.WriteAllText(Path.Combine(_install, "Update", "MainConfig.json"),
-        $"{{\"Version\":\"{version}\",\"VersionId\":1,\"UpdateServer\":\"http://127.0.0.1:{port}\"}}");
+    void Settings(int port) => File.WriteAllText(Path.Combine(_install, "Update", "MainConfig.json"),
+        $"{{\"Version\":\"1.0.0\",\"VersionId\":1,\"UpdateServer\":\"http://127.0.0.1:{port}\"}}");
 
-    /// <summary>Puts a release on the server: version.json and a package zip with PrintScreen.exe and the given files.</summary>
+    /// <summary>Puts a release on the server: version.json and a package zip with PrintScreen's files and the given ones.</summary>
     void Publish(string version, bool force = false, params (string Name, string Text)[] files)
     {
         Directory.CreateDirectory(_channel);
@@ -155,7 +155,7 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
     [Fact]
     public void With_the_server_down_it_shows_the_network_error_then_goes_on_as_no_update()
     {
-        Settings(UpdateServerFixture.FreePort(), "1.0.0");
+        Settings(UpdateServerFixture.FreePort());
         var main = Start();
         Shows<UCNetworkError>();
         Shows<UCNoUpdateInfo>();
