@@ -55,7 +55,7 @@ public class ProgramTests
         var frames = new List<byte[]>();
         for (var entry = idx1 + 8; entry < idx1 + 8 + At(avi, idx1 + 4); entry += 16)
         {
-            var chunk = movi + 4 + (int)At(avi, entry + 8);
+            var chunk = movi + (int)At(avi, entry + 8);
             Assert.Equal("00dc", Encoding.ASCII.GetString(avi, chunk, 4));
             Assert.Equal(At(avi, entry + 12), At(avi, chunk + 4));
             frames.Add(avi.Skip(chunk + 8).Take((int)At(avi, chunk + 4)).ToArray());

@@ -236,6 +236,22 @@ public class UpdaterTests : IClassFixture<UpdateServerFixture>, IDisposable
         Assert.True(new Downloads(0, 0).DownloadAppointFile($"http://127.0.0.1:{_server.Port}/download/release/package.zip", partial, false));
         Assert.Equal(package, File.ReadAllBytes(partial));
         Assert.Equal(1, _server.Count("bytes=100-"));
+
+        // A server that ignores the range sends the whole file with 200.
+        var port = UpdateServerFixture.FreePort();
+        var plain = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        plain.Start();
+        Task.Run(() =>
+        {
+            var context = plain.GetContext();
+            context.Response.ContentLength64 = package.Length;
+            context.Response.OutputStream.Write(package, 0, package.Length);
+            context.Response.Close();
+        });
+        File.WriteAllBytes(partial, package.Take(100).ToArray());
+        Assert.True(new Downloads(0, 0).DownloadAppointFile($"http://127.0.0.1:{port}/package.zip", partial, false));
+        plain.Stop();
+        Assert.Equal(package, File.ReadAllBytes(partial));
     }
 
     [Fact]

@@ -129,7 +129,7 @@ internal sealed class MjpegAviWriter : IDisposable
         _writer.Write(data.ToArray());
         if ((size & 1u) == 1u)
             _writer.Write((byte)0);
-        _index.Add((checked((uint)(chunkPosition - _moviDataStart)), size));
+        _index.Add((checked((uint)(chunkPosition - _moviDataStart + 4)), size));
     }
 
     public void Complete()

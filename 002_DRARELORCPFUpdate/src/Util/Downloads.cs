@@ -126,6 +126,13 @@ namespace DRARELOR.CPF.Update.Util
                     return false;
                 }
                 response = (HttpWebResponse)request.EndGetResponse(asyncObject);
+                // A server that ignores the Range request sends the whole file, which then replaces
+                // the partial bytes instead of following them.
+                if (nOffsetBegin > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+                {
+                    fs.SetLength(0);
+                    totalLength = nOffsetBegin = 0;
+                }
                 //原始长度 = 之间文件 + 剩余长度
                 long resContentLength = response.ContentLength;
                 // Example: 400 bytes already on disk plus a ContentLength of 600 for the remaining
