@@ -189,8 +189,8 @@ internal sealed class ImageEditorForm : Form
             Filter = "Tệp ảnh|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp|Tất cả tệp|*.*"
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        _insertImage?.Dispose();
         using var selected = Image.FromFile(dialog.FileName);
+        _insertImage?.Dispose();
         _insertImage = new Bitmap(selected);
     }
 
@@ -619,6 +619,7 @@ internal sealed class ImageEditorForm : Form
                 Thread.Sleep(100);
             }
         }
+        MessageBox.Show(this, "Không thể sao chép ảnh vào clipboard.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
     protected override void Dispose(bool disposing)

@@ -123,7 +123,7 @@ namespace DRARELOR.CPF.Update.Services
             }))));
             MainBusiness.DeleteFiles();
             //保存版本
-            DRARELOR.PrintScreen.Core.Model.MainConfig mainConfig = DRARELOR.PrintScreen.Core.MainConfigOffline.Load();
+            DRARELOR.PrintScreen.Core.Model.MainConfig mainConfig = DRARELOR.PrintScreen.Core.MainConfigOffline.Load() ?? CurrentPluginsConfig;
             var ss = DRARELOR.PrintScreen.Core.Jsons.Serialize(mainConfig);
             mainConfig.VersionId = MainVersionRemote.result.revision_id;
             mainConfig.Version = MainVersionRemote.result.version_num;

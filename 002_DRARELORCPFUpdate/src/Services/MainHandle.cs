@@ -77,6 +77,8 @@ namespace DRARELOR.CPF.Update.Services
             catch (Exception ex)
             {
                 XTrace.WriteException(new Exception("下载文件异常" + ex.ToString()));
+                Messages.ShowUpdateError("网络未连接或者程序出错，主程序升级未完成，请稍后再试。");
+                Config.SystemInfo.ContainerForm.ControlBox = true;
             }
         }
     }

@@ -7,7 +7,8 @@ namespace DRARELOR.CPF.Update.Util
 {
     /// <summary>
     /// Swaps the content of the update window between its states. Each state's control is kept in a
-    /// static field and reused, except the new-version control, which is rebuilt on every call.
+    /// static field and reused, except the new-version and update-error controls, which are rebuilt on
+    /// every call.
     /// </summary>
     public class Messages
     {
@@ -164,12 +165,8 @@ namespace DRARELOR.CPF.Update.Util
                     frmCheckUpdate.UpdateButton.Visible = false;
                     frmCheckUpdate.CloseButton.Visible = false;
                 }
-                // Created on the first call only, so later calls keep the info text from that
-                // first call.
-                if (frmUpdateError == null)
-                {
-                    frmUpdateError = new UCUpdateError(info);
-                }
+                // Rebuilt on each call so it shows this call's info text.
+                frmUpdateError = new UCUpdateError(info);
                 frmUpdateError.Dock = DockStyle.Fill;
                 frmCheckUpdate.ContainerPanel.Controls.Clear();
                 frmCheckUpdate.LblInfo.Visible = false;
