@@ -7,9 +7,9 @@ cd "$(dirname "$0")"
 dotnet build PrintScreen.slnx -nologo -v q
 work=$(mktemp -d)
 mkdir -p "$work/install/Update" "$work/release/release"
-cp -r 001_PrintScreen/bin/Debug/net48/. "$work/install/"
-cp -r 002_DRARELORCPFUpdate/bin/Debug/net48/. "$work/install/Update/"
-(cd 001_PrintScreen/bin/Debug/net48 && python3 -m zipfile -c "$work/release/release/PrintScreen.zip" *)
+cp -r PrintScreen/bin/Debug/net48/. "$work/install/"
+cp -r DRARELOR.CPF.Update/bin/Debug/net48/. "$work/install/Update/"
+(cd PrintScreen/bin/Debug/net48 && python3 -m zipfile -c "$work/release/release/PrintScreen.zip" *)
 printf '{"version_num":"%s","update_explain":"新版本说明","force_update":%s,"revision_id":2}' "${1:-1.1.0}" "${2:-false}" > "$work/release/release/version.json"
 mono stubs/UpdateServer/bin/Debug/net48/UpdateServer.exe 18080 "$work/release" &
 trap 'kill $!' EXIT
