@@ -40,10 +40,9 @@ namespace DRARELOR.CPF.Update
                 MainBusiness.GetLocalConfig();
                 GlobalSetting.Channel = "release";
                 XTrace.WriteLine("环境" + GlobalSetting.Channel);
-                FrmCheckUpdate updateForm = SystemInfo.ContainerForm as FrmCheckUpdate;            
-                updateForm = updateForm != null ? updateForm : new FrmCheckUpdate();
-                updateForm.checkUpdate = new Action(MainHandle.ShowUpdate);
-                updateForm.startUpdate = new Action(MainHandle.StartUpdate);
+                var updateForm = SystemInfo.ContainerForm as FrmCheckUpdate ?? new FrmCheckUpdate();
+                updateForm.checkUpdate = MainHandle.ShowUpdate;
+                updateForm.startUpdate = MainHandle.StartUpdate;
 
                 Application.Run(updateForm);
             }

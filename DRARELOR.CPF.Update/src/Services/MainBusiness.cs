@@ -46,15 +46,15 @@ namespace DRARELOR.CPF.Update.Services
         /// <summary>
         /// 本地配置数据对象
         /// </summary>
-        public static DRARELOR.PrintScreen.Core.Model.MainConfig CurrentPluginsConfig { get; private set; }
+        public static MainConfig CurrentPluginsConfig { get; private set; }
         /// <summary>
         /// 需要下载的文件
         /// </summary>
-        public static List<Util.FileEntity> DownloadFiles { get; private set; } = new List<FileEntity>();
+        public static List<FileEntity> DownloadFiles { get; private set; } = new List<FileEntity>();
         /// <summary>
         /// 返回
         /// </summary>
-        public static DRARELOR.PrintScreen.Core.Model.MainConfig GetLocalConfig()
+        public static MainConfig GetLocalConfig()
         {
 
             CurrentPluginsConfig = MainConfigOffline.Load();
@@ -113,21 +113,20 @@ namespace DRARELOR.CPF.Update.Services
                 Config.SystemInfo.IsFileInvalid = true;
                 return;
             }
-            MainBusiness.DeleteAllFiles();
+            DeleteAllFiles();
             //解压文件
-            DRARELOR.PrintScreen.Core.Util.Common.Zips.ExtractZipFile(MainBusiness.SavePathMainApp, Paths.BaseDirectory, (string) null, (Action<int, int>) ((current, total) => Config.SystemInfo.DownloadForm.Invoke(new Action(() =>
+            DRARELOR.PrintScreen.Core.Util.Common.Zips.ExtractZipFile(SavePathMainApp, Paths.BaseDirectory, null, (current, total) => Config.SystemInfo.DownloadForm.Invoke(new Action(() =>
             {
                 Config.SystemInfo.DownloadForm.LabelUpgradeProgres.Text = "2/2 正在解压主程序文件...";
                 Config.SystemInfo.DownloadForm.CurrentProgress.Maximum = total;
                 Config.SystemInfo.DownloadForm.CurrentProgress.Value = current;
-            }))));
-            MainBusiness.DeleteFiles();
+            })));
+            DeleteFiles();
             //保存版本
-            DRARELOR.PrintScreen.Core.Model.MainConfig mainConfig = DRARELOR.PrintScreen.Core.MainConfigOffline.Load() ?? CurrentPluginsConfig;
-            var ss = DRARELOR.PrintScreen.Core.Jsons.Serialize(mainConfig);
+            MainConfig mainConfig = MainConfigOffline.Load() ?? CurrentPluginsConfig;
             mainConfig.VersionId = MainVersionRemote.result.revision_id;
             mainConfig.Version = MainVersionRemote.result.version_num;
-            DRARELOR.PrintScreen.Core.MainConfigOffline.SaveMain(mainConfig);
+            MainConfigOffline.SaveMain(mainConfig);
         }
 
         public static void DeleteFiles()

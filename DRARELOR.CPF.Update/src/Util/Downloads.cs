@@ -39,9 +39,9 @@ namespace DRARELOR.CPF.Update.Util
             {
                 // Any earlier copy is removed once, before the loop, so the first attempt starts
                 // empty and later attempts resume from whatever the failed attempt wrote.
-                if (System.IO.File.Exists(savePath))
+                if (File.Exists(savePath))
                 {
-                    System.IO.File.Delete(savePath);
+                    File.Delete(savePath);
                 }
 
                 for (var i = 1; i <= 5; i++)
@@ -80,7 +80,7 @@ namespace DRARELOR.CPF.Update.Util
         /// </summary>
         public bool DownloadAppointFile(string downloadPath, string savePath, bool showProgressDialog)
         {
-            System.Net.ServicePointManager.DefaultConnectionLimit = 1000;
+            ServicePointManager.DefaultConnectionLimit = 1000;
             GC.Collect();
             if (downloadPath.ToLower().StartsWith("https"))
                 //校验服务器证书（回调）

@@ -93,7 +93,7 @@ namespace DRARELOR.CPF.Update.Util
             {
                 // During an automatic update there is nothing to show, so the application exits
                 // instead.
-                System.Windows.Forms.Application.Exit();
+                Application.Exit();
             }
         }
 
