@@ -14,7 +14,7 @@ namespace DRARELOR.CPF.Update.Util
     {
         private static FrmCheckUpdate frmCheckUpdate;
         private static UCNetworkError frmNetworkError;
-        private static UCNoUpdateInfo frmNetworkSuccess;
+        private static UCNoUpdateInfo frmNoUpdateInfo;
 
         private static UCNewVersion frmNewVersion;
         private static UCUpdateSuccess frmUpdateSuccess;
@@ -79,14 +79,14 @@ namespace DRARELOR.CPF.Update.Util
         {
             if (!SystemInfo.IsAutoUpate)
             {
-                if (frmNetworkSuccess == null)
+                if (frmNoUpdateInfo == null)
                 {
-                    frmNetworkSuccess = new UCNoUpdateInfo();
+                    frmNoUpdateInfo = new UCNoUpdateInfo();
                 }
-                CreateCheckUpdateForm(frmNetworkSuccess, delegate
+                CreateCheckUpdateForm(frmNoUpdateInfo, delegate
                 {
                     frmCheckUpdate.LblInfo.Visible = false;
-                    frmCheckUpdate.ContainerPanel.Controls.Add(frmNetworkSuccess);
+                    frmCheckUpdate.ContainerPanel.Controls.Add(frmNoUpdateInfo);
                 });
             }
             else
