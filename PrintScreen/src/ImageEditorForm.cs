@@ -509,8 +509,8 @@ internal sealed class ImageEditorForm : Form
         PushUndo();
         var replacement = new Bitmap(_image.Width, _image.Height, PixelFormat.Format32bppArgb);
         using var graphics = Graphics.FromImage(replacement);
-        using var attributes = new System.Drawing.Imaging.ImageAttributes();
-        attributes.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix(new float[][]
+        using var attributes = new ImageAttributes();
+        attributes.SetColorMatrix(new ColorMatrix(new float[][]
         {
             [.299f, .299f, .299f, 0, 0], [.587f, .587f, .587f, 0, 0],
             [.114f, .114f, .114f, 0, 0], [0, 0, 0, 1, 0], [0, 0, 0, 0, 1]
@@ -596,7 +596,7 @@ internal sealed class ImageEditorForm : Form
     private static extern short GetAsyncKeyState(int virtualKey);
 
     private static bool IsWindowsKeyDown()
-        => (GetAsyncKeyState(0x5B) & 0x8000) != 0 || (GetAsyncKeyState(0x5C) & 0x8000) != 0;
+        => (GetAsyncKeyState((int)Keys.LWin) & 0x8000) != 0 || (GetAsyncKeyState((int)Keys.RWin) & 0x8000) != 0;
 
     private static void ClearStack(Stack<Bitmap> stack)
     {
